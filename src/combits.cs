@@ -167,13 +167,13 @@ namespace UpgradeFirmware {
 					// already there.
 					System.Threading.Thread.Sleep(1000);
 					byte[] l_sReceivedData = new byte[288];
-					sport.Read(l_sReceivedData, 0, 288);
+					int l_nRead = sport.Read(l_sReceivedData, 0, 288);
 					string l_sData;
 					System.Text.ASCIIEncoding l_sAscii = new System.Text.ASCIIEncoding();
 
 					sport.DiscardInBuffer();
 
-					l_sData = l_sAscii.GetString(l_sReceivedData);
+					l_sData = l_sAscii.GetString(l_sReceivedData, 0, l_nRead);
 
 					string[] l_sTokens = l_sData.Split(',');
 					bool l_bFound = false;
