@@ -44,14 +44,12 @@ namespace UpgradeFirmware {
 				rSubKey = rKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\VID_1B45&PID_1012", false);
 				string[] sSubKeys = rSubKey.GetSubKeyNames();
 				if (sSubKeys[0] != null && sSubKeys[0] != "") {
-					string sComPortvalues;
 					// Drops the last character of the first instance name and appends devicein in
 					// its place, so devicein picks a sibling instance. With "ABC1" and devicein 2
 					// the key read is "ABC2".
 					string hub = sSubKeys[0].Substring(0, sSubKeys[0].Length - 1);
-					sComPortvalues = Registry.LocalMachine
+					return Registry.LocalMachine
 									.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\VID_1B45&PID_1012\" + hub + devicein + @"\Device Parameters", false).GetValue("PortName").ToString();
-					return sComPortvalues;
 				} else {
 					return "";
 				}
@@ -169,11 +167,10 @@ namespace UpgradeFirmware {
 					byte[] l_sReceivedData = new byte[288];
 					int l_nRead = sport.Read(l_sReceivedData, 0, 288);
 					string l_sData;
-					System.Text.ASCIIEncoding l_sAscii = new System.Text.ASCIIEncoding();
 
 					sport.DiscardInBuffer();
 
-					l_sData = l_sAscii.GetString(l_sReceivedData, 0, l_nRead);
+					l_sData = System.Text.Encoding.ASCII.GetString(l_sReceivedData, 0, l_nRead);
 
 					string[] l_sTokens = l_sData.Split(',');
 					bool l_bFound = false;
@@ -196,7 +193,7 @@ namespace UpgradeFirmware {
 				}			
 				
 			}
-			catch (Exception ex)
+			catch
 			{
 				return 0;
 			}			
