@@ -18,12 +18,12 @@ namespace UpgradeFirmware {
 					for (int i = 0; i < sSubKeys.Length; i++) {
 						// Each instance subkey must have a Device Parameters key with a PortName
 						// value, or the null result throws and the whole lookup returns null.
-						string stry = rKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\VID_1B45&PID_1012\" + sSubKeys[i] + @"\Device Parameters", false).GetValue("PortName").ToString();
+						string sPortName = rKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\VID_1B45&PID_1012\" + sSubKeys[i] + @"\Device Parameters", false).GetValue("PortName").ToString();
 						nHow++;
 						// Only the first nHow+1 entries are filled; the rest of the 20 slots stay
 						// null. A 21st instance overflows the array, and the catch turns that into
 						// null.
-						strPorts[nHow] = stry;
+						strPorts[nHow] = sPortName;
 					}
 					return strPorts;
 				} else {
@@ -164,13 +164,13 @@ namespace UpgradeFirmware {
 					// Waits a full second for the reply, since a single Read takes only the bytes
 					// already there.
 					System.Threading.Thread.Sleep(1000);
-					byte[] l_sReceivedData = new byte[288];
-					int l_nRead = sport.Read(l_sReceivedData, 0, 288);
+					byte[] l_bteReceivedData = new byte[288];
+					int l_nRead = sport.Read(l_bteReceivedData, 0, l_bteReceivedData.Length);
 					string l_sData;
 
 					sport.DiscardInBuffer();
 
-					l_sData = System.Text.Encoding.ASCII.GetString(l_sReceivedData, 0, l_nRead);
+					l_sData = System.Text.Encoding.ASCII.GetString(l_bteReceivedData, 0, l_nRead);
 
 					string[] l_sTokens = l_sData.Split(',');
 					bool l_bFound = false;
